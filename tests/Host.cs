@@ -1,0 +1,26 @@
+using System.Linq;
+using PriroTec.MA2VRCF;
+using UnityEditor;
+using Xunit;
+
+// The editor's state is global, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MA2VRCF.Tests
+{
+    /// <summary>What the user does at the editor, through the menu item and the window's GUI.</summary>
+    static class Host
+    {
+        public const string Menu = "Atelier LORRARIA/SELRETOR (Scene Clone)";
+
+        /// <summary>A new editor session with the window opened from its menu item and drawn once.</summary>
+        public static SELRETOR_ConverterWindow Open()
+        {
+            EditorHost.Reset();
+            EditorApplication.ExecuteMenuItem(Menu);
+            var window = EditorHost.Windows.OfType<SELRETOR_ConverterWindow>().Single();
+            window.Repaint();
+            return window;
+        }
+    }
+}
