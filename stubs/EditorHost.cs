@@ -2,7 +2,7 @@
 // (the example or a test) gives input here (a button press by its text, a value typed, ticked or
 // picked into a control by its label, a drop on the drop box, the folder picker's answer); it
 // reaches the controls in the window's next OnGUI pass. What the editor shows is kept here too:
-// open windows, the last pass's buttons, help boxes and boxes, and every printed dialog,
+// open windows, the last pass's buttons, help boxes, boxes and field values, and every printed dialog,
 // notification and log line.
 using System;
 using System.Collections.Generic;
@@ -22,6 +22,7 @@ namespace UnityEditor
         // What the last OnGUI pass showed.
         public static readonly List<(string text, bool enabled)> Buttons = new List<(string, bool)>();
         public static readonly List<string> HelpBoxes = new List<string>();
+        public static readonly Dictionary<string, object> Fields = new Dictionary<string, object>();
         public static readonly Dictionary<string, Rect> Boxes = new Dictionary<string, Rect>();
 
         /// <summary>The absolute folder the user picks in the folder picker; null or "" is a cancel.</summary>
@@ -72,6 +73,7 @@ namespace UnityEditor
         {
             Buttons.Clear();
             HelpBoxes.Clear();
+            Fields.Clear();
             Boxes.Clear();
             seen.Clear();
             cursor = 0;
@@ -101,8 +103,9 @@ namespace UnityEditor
 
         internal static T Input<T>(string label, T current)
         {
-            if (!GUI.enabled || !inputs.Remove(label, out var v)) return current;
-            return (T)v;
+            if (GUI.enabled && inputs.Remove(label, out var v)) current = (T)v;
+            Fields[label] = current;
+            return current;
         }
     }
 }

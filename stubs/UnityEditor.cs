@@ -125,8 +125,7 @@ namespace UnityEditor
         public static Object ObjectField(string label, Object obj, Type objType, bool allowSceneObjects)
         {
             EditorHost.Layout(20);
-            var picked = EditorHost.Input(label, obj);
-            return picked == null || objType.IsInstanceOfType(picked) ? picked : obj;
+            return EditorHost.Input(label, obj);
         }
 
         public static void HelpBox(string message, MessageType type)

@@ -22,5 +22,12 @@ namespace MA2VRCF.Tests
             window.Repaint();
             return window;
         }
+
+        /// <summary>The pass that takes the pending input, then the repaint that shows its result.</summary>
+        public static void Apply(EditorWindow window)
+        {
+            window.Repaint();
+            window.Repaint();
+        }
     }
 }
