@@ -1,12 +1,76 @@
 // The example plays the Unity editor: it loads the project's editor scripts, runs the window's menu
-// item, and shows the window that opened.
+// item, builds a small avatar in the scene, drops it on the window, presses the convert button, and
+// prints what the window made.
 using System;
+using System.Collections;
 using System.Linq;
 using System.Reflection;
+using nadena.dev.modular_avatar.core;
 using UnityEditor;
+using UnityEngine;
+using VRC.SDKBase;
 
 Assembly.Load("MA2VRCF");
 EditorApplication.ExecuteMenuItem("Atelier LORRARIA/SELRETOR (Scene Clone)");
 var window = EditorHost.Windows.Single();
 window.Repaint();
 Console.WriteLine($"Opened window \"{window.titleContent.text}\", min size {window.minSize}");
+
+// The scene: a stage, rotated and scaled, holding an avatar with an armature and an outfit.
+var stage = new GameObject("Stage");
+stage.transform.rotation = Quaternion.Euler(0, 90, 0);
+stage.transform.localScale = new Vector3(2, 2, 2);
+var avatar = Child(stage, "Avatar");
+avatar.AddComponent<VRC_AvatarDescriptor>();
+avatar.transform.localPosition = new Vector3(1, 0, 0);
+var hips = Child(Child(avatar, "Armature"), "Hips");
+Child(hips, "Head").transform.localPosition = new Vector3(0, 0.5f, 0);
+var outfit = Child(avatar, "Outfit");
+var fx = outfit.AddComponent<ModularAvatarMergeAnimator>();
+fx.animator = new RuntimeAnimatorController { name = "Outfit FX" };
+Child(stage, "Light");
+
+EditorHost.Drop(window, avatar);
+EditorHost.Press("Create clone in scene and convert to VRCFury (1 items)");
+window.Repaint();
+
+var clone = (GameObject)Selection.activeObject;
+Console.WriteLine($"\nStage children: {string.Join(", ", Enumerable.Range(0, stage.transform.childCount).Select(i => stage.transform.GetChild(i).gameObject.name))}");
+Print(clone.transform, "");
+
+static GameObject Child(GameObject parent, string name)
+{
+    var go = new GameObject(name);
+    go.transform.SetParent(parent.transform, false);
+    return go;
+}
+
+// Each object with its world pose and components; VRCFury components with their content.
+static void Print(Transform t, string indent)
+{
+    Console.WriteLine($"{indent}{t.gameObject.name}  position {t.position} scale {t.lossyScale}");
+    foreach (var c in t.GetComponents<Component>().Where(c => !(c is Transform)))
+    {
+        Console.WriteLine($"{indent}  [{c.GetType().Name}]");
+        if (c is VF.Model.VRCFury vrcf) Dump(vrcf.content, indent + "    ");
+    }
+    for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), indent + "  ");
+}
+
+static void Dump(object o, string indent)
+{
+    Console.WriteLine($"{indent}{o.GetType().Name}");
+    foreach (var f in o.GetType().GetFields())
+    {
+        var v = f.GetValue(o);
+        if (v is IList list)
+        {
+            Console.WriteLine($"{indent}  {f.Name}: {list.Count}");
+            foreach (var e in list) Dump(e, indent + "    ");
+        }
+        else if (v == null || v is string || v.GetType().IsPrimitive || v.GetType().IsEnum || v is UnityEngine.Object)
+            Console.WriteLine($"{indent}  {f.Name} = {(v is UnityEngine.Object u ? (u ? u.name : "null") : v ?? "null")}");
+        else
+            Dump(v, indent + "  ");
+    }
+}
