@@ -1,6 +1,6 @@
 // The example plays the Unity editor: it loads the project's editor scripts, runs the window's menu
 // item, builds a small avatar in the scene, drops it on the window, presses the convert button, and
-// prints what the window made.
+// prints what the window made: the clone with its components, and the saved menu and parameter assets.
 using System;
 using System.Collections;
 using System.Linq;
@@ -8,7 +8,10 @@ using System.Reflection;
 using nadena.dev.modular_avatar.core;
 using UnityEditor;
 using UnityEngine;
+using VRC.SDK3.Avatars.ScriptableObjects;
 using VRC.SDKBase;
+using Control = VRC.SDK3.Avatars.ScriptableObjects.VRCExpressionsMenu.Control;
+using ControlType = VRC.SDK3.Avatars.ScriptableObjects.VRCExpressionsMenu.Control.ControlType;
 
 Assembly.Load("MA2VRCF");
 EditorApplication.ExecuteMenuItem("Atelier LORRARIA/SELRETOR (Scene Clone)");
@@ -30,6 +33,21 @@ var fx = outfit.AddComponent<ModularAvatarMergeAnimator>();
 fx.animator = new RuntimeAnimatorController { name = "Outfit FX" };
 Child(stage, "Light");
 
+// A menu: a submenu built from its children, holding a toggle and a radial puppet; parameter rules
+// with a remap and a prefix.
+var menu = Child(avatar, "Menu").AddComponent<ModularAvatarMenuItem>();
+menu.label = "Outfit";
+menu.Control.type = ControlType.SubMenu;
+var hat = Child(menu.gameObject, "Hat").AddComponent<ModularAvatarMenuItem>();
+hat.Control = new Control { type = ControlType.Toggle, value = 1, parameter = new Control.Parameter { name = "Hat" } };
+var hue = Child(menu.gameObject, "Hue").AddComponent<ModularAvatarMenuItem>();
+hue.Control = new Control { type = ControlType.RadialPuppet, subParameters = new[] { new Control.Parameter { name = "Outfit/Hue" } } };
+avatar.AddComponent<ModularAvatarParameters>().parameters.AddRange(new[]
+{
+    new ParameterConfig { nameOrPrefix = "Hat", remapTo = "Outfit_Hat", syncType = ParameterSyncType.Bool, saved = true, HasDefaultValue = true, defaultValue = 1 },
+    new ParameterConfig { nameOrPrefix = "Outfit/", remapTo = "Clothes/", isPrefix = true, syncType = ParameterSyncType.Float },
+});
+
 EditorHost.Drop(window, avatar);
 EditorHost.Press("Create clone in scene and convert to VRCFury (1 items)");
 window.Repaint();
@@ -37,6 +55,20 @@ window.Repaint();
 var clone = (GameObject)Selection.activeObject;
 Console.WriteLine($"\nStage children: {string.Join(", ", Enumerable.Range(0, stage.transform.childCount).Select(i => stage.transform.GetChild(i).gameObject.name))}");
 Print(clone.transform, "");
+
+Console.WriteLine("\nSaved assets:");
+foreach (var path in AssetDatabase.FindAssets("t:VRCExpressionsMenu").Select(AssetDatabase.GUIDToAssetPath))
+{
+    Console.WriteLine($"  {path}");
+    foreach (var c in AssetDatabase.LoadAssetAtPath<VRCExpressionsMenu>(path).controls)
+        Console.WriteLine($"    {c.type} \"{c.name}\" parameter \"{c.parameter?.name}\" sub [{string.Join(", ", c.subParameters?.Select(p => p.name) ?? new string[0])}]{(c.subMenu ? " -> " + c.subMenu.name : "")}");
+}
+foreach (var path in AssetDatabase.FindAssets("t:VRCExpressionParameters").Select(AssetDatabase.GUIDToAssetPath))
+{
+    Console.WriteLine($"  {path}");
+    foreach (var p in AssetDatabase.LoadAssetAtPath<VRCExpressionParameters>(path).parameters)
+        Console.WriteLine($"    {p.name}: {p.valueType}, saved {p.saved}, synced {p.isNetworkSynced}, default {p.defaultValue}");
+}
 
 static GameObject Child(GameObject parent, string name)
 {

@@ -15,8 +15,14 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
+        string objectName;
 
-        public string name { get; set; }
+        /// <summary>A component's name is its GameObject's.</summary>
+        public string name
+        {
+            get => this is Component c ? c.gameObject.name : objectName;
+            set { if (this is Component c) c.gameObject.name = value; else objectName = value; }
+        }
 
         // A destroyed object tests false and compares equal to null, as in Unity.
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;

@@ -120,7 +120,7 @@ namespace MA2VRCF.Tests
             Child(outfit, "Item").AddComponent<ModularAvatarMenuItem>();
 
             var clone = Convert(window, avatar);
-            Assert.Empty(clone.GetComponentsInChildren<Component>(true).Where(c => c.GetType().Namespace == "nadena.dev.modular_avatar.core"));
+            Assert.DoesNotContain(clone.GetComponentsInChildren<Component>(true), c => c.GetType().Namespace == "nadena.dev.modular_avatar.core");
             Assert.Single(clone.GetComponentsInChildren<SkinnedMeshRenderer>(true));
             Assert.Equal(3, avatar.GetComponentsInChildren<Component>(true).Count(c => c.GetType().Namespace == "nadena.dev.modular_avatar.core"));
 
