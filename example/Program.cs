@@ -33,6 +33,21 @@ var fx = outfit.AddComponent<ModularAvatarMergeAnimator>();
 fx.animator = new RuntimeAnimatorController { name = "Outfit FX" };
 Child(stage, "Light");
 
+// The outfit's armature merges into the avatar's, a hat follows the head bone, the outfit's body
+// follows the avatar body's blendshapes, and the outfit's bounds are set.
+Child(avatar, "Body").AddComponent<SkinnedMeshRenderer>();
+Child(outfit, "Armature").AddComponent<ModularAvatarMergeArmature>().mergeTarget.referencePath = "Armature";
+var proxy = Child(outfit, "Hat").AddComponent<ModularAvatarBoneProxy>();
+proxy.boneReference = HumanBodyBones.Head;
+proxy.attachmentMode = BoneProxyAttachmentMode.AsChildKeepWorldPose;
+var outfitBody = Child(outfit, "Body");
+outfitBody.AddComponent<SkinnedMeshRenderer>();
+outfitBody.AddComponent<ModularAvatarBlendshapeSync>().Bindings.Add(new BlendshapeBinding
+{
+    ReferenceMesh = new AvatarObjectReference { referencePath = "Body" }, Blendshape = "Smile", LocalBlendshape = "Grin",
+});
+outfit.AddComponent<ModularAvatarMeshSettings>().InheritBounds = ModularAvatarMeshSettings.InheritMode.Set;
+
 // A menu: a submenu built from its children, holding a toggle and a radial puppet; parameter rules
 // with a remap and a prefix.
 var menu = Child(avatar, "Menu").AddComponent<ModularAvatarMenuItem>();

@@ -149,7 +149,7 @@ namespace UnityEditor
         }
     }
 
-    public enum DragAndDropVisualMode { None, Copy }
+    public enum DragAndDropVisualMode { Copy }
 
     public static class DragAndDrop
     {

@@ -80,7 +80,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (!typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract) return null;
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             components.Add(c);
@@ -206,7 +205,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             var (pos, rot, scale) = (position, rotation, lossyScale);
@@ -243,7 +241,7 @@ namespace UnityEngine
     public class Texture2D : Object { }
     public class RuntimeAnimatorController : Object { }
 
-    public enum HumanBodyBones { Hips, Spine, Chest, Neck, Head, LeftHand, RightHand, LastBone }
+    public enum HumanBodyBones { Hips, Head, LeftHand, LastBone }
 
     public struct Vector2
     {
@@ -345,7 +343,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) => this.header = header;
+        public HeaderAttribute(string header) { }
     }
 }

@@ -67,6 +67,6 @@ namespace VRC.SDKBase
         public VRCExpressionParameters expressionParameters;
 
         /// <summary>The avatar's playable layers, which a merged animator is put on.</summary>
-        public enum AnimLayerType { Base, Additive, Gesture, Action, FX }
+        public enum AnimLayerType { Gesture, FX }
     }
 }
