@@ -125,8 +125,8 @@ namespace MA2VRCF.Tests
             Item(avatar, "Size", Toggle("Size", "Outfit/Size"));
             avatar.AddComponent<ModularAvatarParameters>().parameters.AddRange(new[]
             {
-                new ParameterConfig { nameOrPrefix = "Outfit/", remapTo = "Clothes/", isPrefix = true, syncType = ParameterSyncType.Float },
                 new ParameterConfig { nameOrPrefix = "Outfit/H", isPrefix = true, syncType = ParameterSyncType.NotSynced, defaultValue = 0.7f },
+                new ParameterConfig { nameOrPrefix = "Outfit/", remapTo = "Clothes/", isPrefix = true, syncType = ParameterSyncType.Float },
                 new ParameterConfig { nameOrPrefix = "Outfit/Size", syncType = ParameterSyncType.Int, saved = true },
                 new ParameterConfig { nameOrPrefix = "Hat", remapTo = "Outfit_Hat", syncType = ParameterSyncType.Bool, saved = true, HasDefaultValue = true, defaultValue = 1 },
                 new ParameterConfig { nameOrPrefix = "Extra", syncType = ParameterSyncType.Float, HasDefaultValue = true, defaultValue = 0.5f },
