@@ -1008,18 +1008,22 @@ namespace PriroTec.MA2VRCF
             // used for the source snapshot, so "Armature/Hips" on the source matches
             // "Armature/Hips" on the clone even though the root names differ.
             var all = clone.GetComponentsInChildren<Transform>(true);
-            var map = new Dictionary<string, (Vector3, Quaternion, Vector3)>();
-            // Duplicate sibling names give duplicate paths; the later snapshot overwrites the
-            // earlier one, so every same-named transform receives the last snapshot.
+            var map = new Dictionary<string, Queue<(Vector3, Quaternion, Vector3)>>();
+            // Duplicate sibling names give duplicate paths; their snapshots are queued in order, so
+            // each same-named transform receives its own snapshot.
             for (int i = 0; i < srcPaths.Length; i++)
-                map[srcPaths[i]] = snapshots[i];
+            {
+                if (!map.TryGetValue(srcPaths[i], out var q)) map[srcPaths[i]] = q = new Queue<(Vector3, Quaternion, Vector3)>();
+                q.Enqueue(snapshots[i]);
+            }
 
             foreach (var tr in all)
             {
                 if (!tr) continue;
                 var p = AnimationUtility.CalculateTransformPath(tr, clone.transform);
-                if (map.TryGetValue(p, out var s))
+                if (map.TryGetValue(p, out var q) && q.Count > 0)
                 {
+                    var s = q.Dequeue();
                     // Position and rotation are set before scale because SetLossyScale divides by
                     // the parent's current lossy scale, and parents are visited before children in
                     // GetComponentsInChildren order.
@@ -1729,14 +1733,12 @@ namespace PriroTec.MA2VRCF
             //    → normalizedRoot 以下の重複子は一つに畳まれているので、未参照の幽霊は残らない
             int idx = 0;
             // Each new canonical menu gets a running index in its file name, so menus with the
-            // same name do not collide.
+            // same name do not collide; a path already taken by an earlier file gets a unique one.
             foreach (var m in unused_but_needed)
             {
                 if (m && string.IsNullOrEmpty(AssetDatabase.GetAssetPath(m)))
                 {
-                    // The index is per call; a later call may reuse "X_0.asset", and CreateAsset
-                    // over an existing path replaces that file.
-                    var path = $"{outDir}/{Sanitize(m.name)}_{idx++}.asset";
+                    var path = AssetDatabase.GenerateUniqueAssetPath($"{outDir}/{Sanitize(m.name)}_{idx++}.asset");
                     AssetDatabase.CreateAsset(m, path);
                 }
             }
@@ -1757,15 +1759,17 @@ namespace PriroTec.MA2VRCF
         {
             var canonicalLocal = new Dictionary<string, VRCExpressionsMenu>();  // signature -> canonical menu instance
 
-            var visited = new HashSet<VRCExpressionsMenu>();
+            var visited = new Dictionary<VRCExpressionsMenu, VRCExpressionsMenu>();  // menu -> its canonical menu
 
             // Children are normalized before the parent so the parent's hash reflects its
             // canonical children.
             VRCExpressionsMenu Walk(VRCExpressionsMenu m)
             {
-                // Already visited menus are returned unchanged, which stops cycles.
-                if (!m || visited.Contains(m)) return m;
-                visited.Add(m);
+                // Already visited menus return their canonical menu; one still being walked returns
+                // itself, which stops cycles.
+                if (!m) return m;
+                if (visited.TryGetValue(m, out var seen)) return seen;
+                visited[m] = m;
 
                 // 子(SubMenu)を先に正規化
                 foreach (var c in (m.controls ?? new List<VRCExpressionsMenu.Control>()))
@@ -1779,11 +1783,11 @@ namespace PriroTec.MA2VRCF
 
                 // 1) プロジェクトにすでに在るなら、それを採用
                 if (_menuHashToAsset.TryGetValue(sig, out var existing))
-                    return existing;
+                    return visited[m] = existing;
 
                 // 2) この木の中ですでに canonical が在るならそれを採用（鏡像・相互参照の畳み込み）
                 if (canonicalLocal.TryGetValue(sig, out var canon))
-                    return canon;
+                    return visited[m] = canon;
 
                 // 3) 初出ノードを canonical 登録
                 canonicalLocal[sig] = m;
@@ -2101,9 +2105,9 @@ namespace PriroTec.MA2VRCF
             }
 
             string outDir = ResolveOutputDir(preferredRootFolder, root.name, "Parameters");
-            // Fixed file name per clone name; a rerun with different content writes to the same
-            // path.
-            var path = $"{outDir}/{Sanitize(root.name)}_Parameters_Generated.asset";
+            // File name per clone name; a rerun with different content gets a unique path beside the
+            // earlier file.
+            var path = AssetDatabase.GenerateUniqueAssetPath($"{outDir}/{Sanitize(root.name)}_Parameters_Generated.asset");
             AssetDatabase.CreateAsset(inMem, path);
             AssetDatabase.SaveAssets(); AssetDatabase.Refresh();
 
@@ -2172,15 +2176,17 @@ namespace PriroTec.MA2VRCF
             return paramsAsset;
         }
 
-        void CollectParamsFromMenu(VRCExpressionsMenu menu, HashSet<string> set)
+        void CollectParamsFromMenu(VRCExpressionsMenu menu, HashSet<string> set, HashSet<VRCExpressionsMenu> visited = null)
         {
-            if (!menu) return;
+            // Menus already walked are skipped, which stops submenus that link back to an ancestor.
+            visited ??= new HashSet<VRCExpressionsMenu>();
+            if (!menu || !visited.Add(menu)) return;
             foreach (var c in menu.controls)
             {
                 if (c == null) continue;
                 if (!string.IsNullOrEmpty(c.parameter?.name)) set.Add(c.parameter.name);
                 if (c.subParameters != null) foreach (var sp in c.subParameters) if (!string.IsNullOrEmpty(sp?.name)) set.Add(sp.name);
-                if (c.subMenu != null) CollectParamsFromMenu(c.subMenu, set);
+                if (c.subMenu != null) CollectParamsFromMenu(c.subMenu, set, visited);
             }
         }
 
@@ -2623,13 +2629,13 @@ namespace PriroTec.MA2VRCF
         // 既存の VRCFury コンポーネントを取得、無ければ追加
         UnityEngine.Component EnsureVRCFuryComponent(GameObject go, out Type vrcfType)
         {
-            // Unlike AddVRCFuryWithContent this reuses an existing component on the root, so a
-            // rerun replaces its content.
+            // Unlike AddVRCFuryWithContent this reuses an existing component on the root, but only
+            // one that holds no feature yet, so a copied feature is kept.
             vrcfType = FindType("VF.Model.VRCFury") ?? FindType("VF.Feature.VRCFury") ?? FindType("VRCFury");
             if (vrcfType == null) return null;
 
             var comp = go.GetComponent(vrcfType);
-            if (!comp) comp = go.AddComponent(vrcfType);
+            if (!comp || GetField(comp, "content") != null) comp = go.AddComponent(vrcfType);
             return comp;
         }
 

@@ -254,6 +254,16 @@ namespace UnityEditor
             Guid(path);
         }
 
+        /// <summary>The path itself when nothing stands there, else the first free one with " N" after the file name.</summary>
+        public static string GenerateUniqueAssetPath(string path)
+        {
+            var extension = Path.GetExtension(path);
+            var unique = path;
+            for (int n = 1; assets.ContainsKey(unique) || folders.Contains(unique); n++)
+                unique = $"{path.Substring(0, path.Length - extension.Length)} {n}{extension}";
+            return unique;
+        }
+
         public static void SaveAssets() { }
         public static void Refresh() { }
     }

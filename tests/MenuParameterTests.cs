@@ -93,6 +93,21 @@ namespace MA2VRCF.Tests
         }
 
         [Fact]
+        public void SubmenuLinkingBackToItsParentEndsAndItsParametersAreCollected()
+        {
+            var window = Open();
+            var avatar = new GameObject("Avatar");
+            var tops = Item(avatar, "Tops", new Control { type = ControlType.SubMenu });
+            Item(tops.gameObject, "Shirt", Toggle("Shirt", "Shirt"));
+            Item(tops.gameObject, "Back", new Control { type = ControlType.SubMenu }).menuSource_otherObjectChildren = tops.gameObject;
+
+            var clone = Convert(window, avatar);
+            var topsMenu = WrapperMenu(clone).controls[0].subMenu;
+            Assert.Same(topsMenu, topsMenu.controls[1].subMenu);
+            Assert.Equal(new[] { "Shirt" }, Features<FullController>(clone).Single().prms.Single().parameters.parameters.Select(p => p.name));
+        }
+
+        [Fact]
         public void ParametersOfTheAvatarDescriptorAboveTheCloneAreUsed()
         {
             var window = Open();
@@ -167,6 +182,26 @@ namespace MA2VRCF.Tests
             Assert.Same(first.menus[0].menu.controls[0].subMenu, other.menus[0].menu.controls[0].subMenu);
             Assert.Same(first.prms[0].parameters, other.prms[0].parameters);
             Assert.Equal(count + 1, AssetDatabase.FindAssets("t:ScriptableObject").Length);
+        }
+
+        [Fact]
+        public void RerunWithOtherContentKeepsTheAssetsOfTheFirstRun()
+        {
+            var window = Open();
+            GameObject Avatar(string toggle)
+            {
+                var avatar = new GameObject("Avatar");
+                Item(Item(avatar, "Tops", new Control { type = ControlType.SubMenu }).gameObject, toggle, Toggle(toggle, toggle));
+                return avatar;
+            }
+            var clone = Convert(window, Avatar("Shirt"));
+            var root = WrapperMenu(clone);
+            var parameters = Features<FullController>(clone).Single().prms[0].parameters;
+
+            Convert(window, Avatar("Pants"));
+            Assert.All(new UnityEngine.Object[] { root, root.controls[0].subMenu, parameters }, a => Assert.NotEqual("", AssetDatabase.GetAssetPath(a)));
+            Assert.Equal("Shirt", root.controls[0].subMenu.controls[0].name);
+            Assert.Equal("Shirt", parameters.parameters.Single().name);
         }
     }
 }
