@@ -83,7 +83,7 @@ namespace PriroTec.MA2VRCF
             }
         }
 
-        // 1) BlendshapeSync → BlendShapeLink（機能別にVRCFuryを追加）
+        // BlendshapeSync → BlendShapeLink（機能別にVRCFuryを追加）
         void ConvertBlendshapeSyncsToBlendShapeLinks(GameObject root)
         {
             // The null-coalesce is defensive; GetComponentsInChildren returns an empty array, not
@@ -219,7 +219,7 @@ namespace PriroTec.MA2VRCF
             return result;
         }
 
-        // 2) BoneProxy → ArmatureLink
+        // BoneProxy → ArmatureLink
         void ConvertBoneProxiesToArmatureLinks(GameObject root)
         {
             var comps = root.GetComponentsInChildren<nadena.dev.modular_avatar.core.ModularAvatarBoneProxy>(includeInactive) ?? Array.Empty<nadena.dev.modular_avatar.core.ModularAvatarBoneProxy>();
@@ -329,7 +329,7 @@ namespace PriroTec.MA2VRCF
             return feature;
         }
 
-        // 3) MergeArmature → ArmatureLink
+        // MergeArmature → ArmatureLink
         void ConvertMergeArmaturesToArmatureLinks(GameObject root)
         {
             var comps = root.GetComponentsInChildren<nadena.dev.modular_avatar.core.ModularAvatarMergeArmature>(includeInactive) ?? Array.Empty<nadena.dev.modular_avatar.core.ModularAvatarMergeArmature>();
@@ -677,7 +677,7 @@ namespace PriroTec.MA2VRCF
 
         void ConvertAndCloneOne(GameObject source)
         {
-            // === 1) 元オブジェクトの「パス一式＋姿勢」を保存（MAが階層を変える前に保存） ===
+            // === 元オブジェクトの「パス一式＋姿勢」を保存（MAが階層を変える前に保存） ===
             var srcAll = source.GetComponentsInChildren<Transform>(true);
             var srcPaths = new string[srcAll.Length];
             // Lossy (world) scale is stored instead of local scale so the pose can be rebuilt even
@@ -691,10 +691,10 @@ namespace PriroTec.MA2VRCF
                 srcSnapshots[i] = (srcAll[i].position, srcAll[i].rotation, srcAll[i].lossyScale);
             }
 
-            // === 2) クローンを生成していったん親に配置（MAはクローン側階層を動かす） ===
+            // === クローンを生成していったん親に配置（MAはクローン側階層を動かす） ===
             var clone = InstantiateCloneInScene(source, clonePrefix, keepWorldTransform, placeNextToSource, activateClone);
 
-            // === 3) MA から “根メニュー” と “使われているパラメータ名” を抽出 ===
+            // === MA から “根メニュー” と “使われているパラメータ名” を抽出 ===
             //  - ModularAvatarMenuInstaller の menuToAppend（単一）を最優先
             //  - Installer 無しの場合は、直下にある MenuItem を収集し、クローン専用の VRCMENU を自動生成
             List<VRCExpressionsMenu> rootMenusFromInstaller = new List<VRCExpressionsMenu>();
@@ -719,7 +719,7 @@ namespace PriroTec.MA2VRCF
                 }
             }
 
-            // === 4) VRCFury を同梱して FullController を作る（常に実施。機能ON/OFFでも土台化） ===
+            // === VRCFury を同梱して FullController を作る（常に実施。機能ON/OFFでも土台化） ===
             var vrcfury = EnsureVRCFuryComponent(clone, out var vrcfType);
             // Throwing here aborts this item; ConvertAllAndCloneInScene catches it and shows a
             // dialog, leaving the already created clone in the scene.
@@ -734,13 +734,13 @@ namespace PriroTec.MA2VRCF
             // FullController 側の未初期化要素を消す
             ClearAllEmptySlots(fullCtrl);
 
-            // --- 4-1) MergeAnimator → controllers（最小構成で適用：配列はnull/長さ0）
+            // --- MergeAnimator → controllers（最小構成で適用：配列はnull/長さ0）
             if (convertMergeAnimator)
             {
                 AssignControllers_Strict(clone, fullCtrl);
             }
 
-            // --- 4-2) menus（MA側のメニューを正規化・重複排除のうえ差し替え）
+            // --- menus（MA側のメニューを正規化・重複排除のうえ差し替え）
             if (convertMenus)
             {
                 VRCExpressionsMenu rootForFury = null;
@@ -763,7 +763,7 @@ namespace PriroTec.MA2VRCF
                 AssignSingleMenu(fullCtrl, rootForFury, isModel);
             }
 
-            // --- 4-3) params（重複排除）
+            // --- params（重複排除）
             if (convertParameters)
             {
                 // 既存の descriptor からの VRCParameters があるならそれを優先（内容ハッシュで正規化）
@@ -781,10 +781,10 @@ namespace PriroTec.MA2VRCF
                 AssignParams_Strict(fullCtrl, unified, isModel);
             }
 
-            // --- 4-4) pathRewriteRules（クローン名プレフィックスを追記）
+            // --- pathRewriteRules（クローン名プレフィックスを追記）
             TryAddPathRewriteFromPrefix(fullCtrl, clone.name);
 
-            // --- 4-4.5) 不足対策フラグ（安全策として）
+            // --- 不足対策フラグ（安全策として）
             TrySetField(fullCtrl, "allowMissingAssets", true);
             TrySetField(fullCtrl, "allNonsyncedAreGlobal", true);
 
@@ -792,7 +792,7 @@ namespace PriroTec.MA2VRCF
             SetFieldOrProp(vrcfury, "content", fullCtrl);
             TryCallVRCFuryMarkDirty(vrcfury);
 
-            // --- 4-5) ここから5つ目以降のコンポーネント変換（VRCFury 設定後・クローン世界での変更）
+            // --- コンポーネント変換（VRCFury 設定後・クローン世界での変更）
             if (convertBoneProxy)
             {
                 ConvertBoneProxiesToArmatureLinks(clone);
@@ -817,7 +817,7 @@ namespace PriroTec.MA2VRCF
             // MA をクローン側から削除（デフォON）
             if (stripMAComponentsInClone) StripMAComponents(clone);
 
-            // === 5) “元オブジェクトの姿勢”だけを厳密復元（構成はクローン優先のまま） ===
+            // === “元オブジェクトの姿勢”だけを厳密復元（構成はクローン優先のまま） ===
             RestoreTransforms(clone, srcPaths, srcSnapshots);
 
             Selection.activeObject = clone;
@@ -1517,7 +1517,7 @@ namespace PriroTec.MA2VRCF
             }
         }
 
-        // ========== 追加：pathRewriteRules にクローン名を追記する ==========
+        // ========== pathRewriteRules にクローン名を追記する ==========
         void TryAddPathRewriteFromPrefix(object fullCtrl, string cloneRootName)
         {
             if (string.IsNullOrEmpty(cloneRootName) || fullCtrl == null) return;
@@ -1703,7 +1703,7 @@ namespace PriroTec.MA2VRCF
             var baseName = root.name + "_Menu_Generated";
             var rootMenu = BuildMenuFromMA_NoAsset(root, baseName, created);
 
-            // ★ DAG→Tree を正規化（同内容のサブメニューを1つに畳む）
+            // DAG→Tree を正規化（同内容のサブメニューを1つに畳む）
             var unused_but_needed = new List<VRCExpressionsMenu>();
             // The out list holds the unique menus of the normalized tree, which are the ones saved
             // below.
@@ -1716,7 +1716,7 @@ namespace PriroTec.MA2VRCF
             // never saved is destroyed.
             if (_menuHashToAsset.TryGetValue(hash, out var existing))
             {
-                // ★ 作りかけでキャッシュに載っていないメニューは破棄（＝鏡像/重複を残さない）
+                // 作りかけでキャッシュに載っていないメニューは破棄（＝鏡像/重複を残さない）
                 //   normalizedRoot から到達できた canonical 群以外が created に残っていれば削除。
                 foreach (var m in created)
                 {
@@ -1726,10 +1726,10 @@ namespace PriroTec.MA2VRCF
                 return existing; // 同内容がプロジェクト or キャッシュにあり
             }
 
-            // ★ 保存先を厳密に解決（prefab 名のフォルダ配下）
+            // 保存先を厳密に解決（prefab 名のフォルダ配下）
             string outDir = ResolveOutputDir(preferredRootFolder, root.name, "Menus");
 
-            // ★ この時点で“必ず保存”して dangling を排除（ただし normalizedRoot から参照されたキャノニカルだけ）
+            // この時点で“必ず保存”して dangling を排除（ただし normalizedRoot から参照されたキャノニカルだけ）
             //    → normalizedRoot 以下の重複子は一つに畳まれているので、未参照の幽霊は残らない
             int idx = 0;
             // Each new canonical menu gets a running index in its file name, so menus with the
@@ -1958,7 +1958,7 @@ namespace PriroTec.MA2VRCF
 
         static string Safe(string s) => string.IsNullOrEmpty(s) ? string.Empty : s;
 
-        // ★ 正規化前＝“アセット化前”でも安定比較できるハッシュ
+        // 正規化前＝“アセット化前”でも安定比較できるハッシュ
         string ComputeMenuHash(VRCExpressionsMenu menu)
         {
             if (!menu) return "null";
@@ -2049,7 +2049,7 @@ namespace PriroTec.MA2VRCF
             return null;
         }
 
-        // 4) MeshSettings → BoundingBoxFix（機能別にVRCFuryを追加）
+        // MeshSettings → BoundingBoxFix（機能別にVRCFuryを追加）
         void ConvertMeshSettingsToBoundingBoxFix(GameObject root)
         {
             var comps = root.GetComponentsInChildren<nadena.dev.modular_avatar.core.ModularAvatarMeshSettings>(includeInactive) ?? Array.Empty<nadena.dev.modular_avatar.core.ModularAvatarMeshSettings>();
