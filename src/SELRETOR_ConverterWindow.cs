@@ -636,8 +636,8 @@ namespace PriroTec.MA2VRCF
         {
             // Creates the shared generated folder; per-avatar subfolders are added later by
             // ResolveRoot when no valid root is set.
-            EnsureFolderPath($"Assets/MA2VRCF/Generated");
-            field = $"Assets/MA2VRCF/Generated";
+            EnsureFolderPath("Assets/MA2VRCF/Generated");
+            field = "Assets/MA2VRCF/Generated";
             EditorUtility.DisplayDialog("Createしました", "フォルダをCreate/Selectしました:\n" + field, "OK");
         }
 
@@ -720,7 +720,7 @@ namespace PriroTec.MA2VRCF
             }
 
             // === VRCFury を同梱して FullController を作る（常に実施。機能ON/OFFでも土台化） ===
-            var vrcfury = EnsureVRCFuryComponent(clone, out var vrcfType);
+            var vrcfury = EnsureVRCFuryComponent(clone, out _);
             // Throwing here aborts this item; ConvertAllAndCloneInScene catches it and shows a
             // dialog, leaving the already created clone in the scene.
             if (!vrcfury) throw new Exception("VRCFury was not found.");
@@ -1139,8 +1139,7 @@ namespace PriroTec.MA2VRCF
         SequenceTarget GetBestSequenceTarget(object owner, Type elementType, string[] preferNames)
         {
             if (owner == null || elementType == null) return null;
-            var ownerT = owner.GetType();
-            var members = GetWritableMembers(ownerT).Where(m => typeof(IList).IsAssignableFrom(GetMemberType(m))).ToList();
+            var members = GetWritableMembers(owner.GetType()).Where(m => typeof(IList).IsAssignableFrom(GetMemberType(m))).ToList();
 
             SequenceTarget fallback = null;
 
@@ -1227,7 +1226,7 @@ namespace PriroTec.MA2VRCF
                 var arr = Array.CreateInstance(seq.elementType, kept.Count);
                 for (int i = 0; i < kept.Count; i++) arr.SetValue(kept[i], i);
                 SetMemberValue(owner, seq.member, arr);
-                seq.list = (IList)arr;
+                seq.list = arr;
             }
             else
             {
@@ -1341,7 +1340,7 @@ namespace PriroTec.MA2VRCF
                 var arr = Array.CreateInstance(seq.elementType, kept.Count);
                 for (int i = 0; i < kept.Count; i++) arr.SetValue(kept[i], i);
                 SetMemberValue(owner, seq.member, arr);
-                seq.list = (IList)arr;
+                seq.list = arr;
             }
             else
             {
@@ -1704,10 +1703,9 @@ namespace PriroTec.MA2VRCF
             var rootMenu = BuildMenuFromMA_NoAsset(root, baseName, created);
 
             // DAG→Tree を正規化（同内容のサブメニューを1つに畳む）
-            var unused_but_needed = new List<VRCExpressionsMenu>();
             // The out list holds the unique menus of the normalized tree, which are the ones saved
             // below.
-            var normalizedRoot = CanonicalizeMenuTree(rootMenu, out unused_but_needed);
+            var normalizedRoot = CanonicalizeMenuTree(rootMenu, out var unused_but_needed);
 
             // この時点でハッシュ計算（すべての VRCExpressionsMenu.Control に対する再帰）
             string hash = ComputeMenuHash(normalizedRoot);
@@ -1927,7 +1925,7 @@ namespace PriroTec.MA2VRCF
                 name        = c.name,
                 icon        = c.icon,
                 type        = c.type,
-                @value      = c.value,
+                value       = c.value,
                 parameter   = new VRCExpressionsMenu.Control.Parameter { name = c.parameter?.name ?? string.Empty },
                 subParameters = (c.subParameters ?? Array.Empty<VRCExpressionsMenu.Control.Parameter>())
                                 .Select(p => new VRCExpressionsMenu.Control.Parameter { name = p.name }).ToArray(),
@@ -2044,7 +2042,7 @@ namespace PriroTec.MA2VRCF
             {
                 // Returns the first entry holding a menu, searching through wrappers.
                 var obj = ExtractUnityObject(item);
-                if (obj as VRCExpressionsMenu) return (VRCExpressionsMenu)obj;
+                if (obj is VRCExpressionsMenu menu && menu) return menu;
             }
             return null;
         }
@@ -2475,8 +2473,7 @@ namespace PriroTec.MA2VRCF
         static object GetPortableControl(nadena.dev.modular_avatar.core.ModularAvatarMenuItem item)
         {
             // GetField は object を返す。必要に応じてキャストして使う。
-            var obj = GetField(item, "PortableControl", "portableControl", "Control", "control");
-            return obj;
+            return GetField(item, "PortableControl", "portableControl", "Control", "control");
         }
 
         // 文字列値の取得系も GetField() を流用
@@ -2548,8 +2545,7 @@ namespace PriroTec.MA2VRCF
 
         static IEnumerable GetEnumerable(object obj, params string[] names)
         {
-            var v = GetField(obj, names) as IEnumerable;
-            return v;
+            return GetField(obj, names) as IEnumerable;
         }
         static IEnumerable<T> GetEnumerable<T>(object obj, params string[] names)
         {
