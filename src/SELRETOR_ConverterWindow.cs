@@ -94,17 +94,17 @@ namespace PriroTec.MA2VRCF
             foreach (var bss in comps)
             {
                 if (!bss) continue;
-                var featureModel = CreateBlendShapeLinksFromSync(bss);
+                var featureModels = CreateBlendShapeLinksFromSync(bss);
                 // An empty or null result means the feature type was missing or no binding
                 // resolved to a mesh, so this sync is logged and skipped.
-                if (featureModel == null || featureModel.Count == 0)
+                if (featureModels == null || featureModels.Count == 0)
                 {
                     Debug.LogWarning($"[SELRETOR] Skipped BlendshapeSync -> BlendShapeLink conversion: {bss.gameObject.name}");
                     continue;
                 }
 
                 // ここで複数個をそれぞれ独立したVRCFuryに入れる
-                foreach (var item in featureModel)
+                foreach (var item in featureModels)
                 {
                     // Each target mesh gets its own VRCFury component, because one component holds
                     // a single feature in content.
@@ -1405,9 +1405,9 @@ namespace PriroTec.MA2VRCF
             var t = entry.GetType();
             // 1) エントリ直下に UnityEngine.Object が持てる
             var directCandidates = GetWritableMembers(t).Where(m => typeof(UnityEngine.Object).IsAssignableFrom(GetMemberType(m))).ToList();
-            var pick1 = PickByName(directCandidates, preferredNames);
+            var directMember = PickByName(directCandidates, preferredNames);
             // A direct slot wins and the wrapper path is never tried.
-            if (pick1 != null) { SetMemberValue(entry, pick1, obj); return; }
+            if (directMember != null) { SetMemberValue(entry, directMember, obj); return; }
 
             // 2) ラッパを生やして Object/GUID/Path/Name を丁寧に埋める
             var wrapperCandidates = GetWritableMembers(t).Where(m => {
@@ -1415,10 +1415,10 @@ namespace PriroTec.MA2VRCF
                 return mt.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(mt);
             }).ToList();
 
-            var pick2 = PickByName(wrapperCandidates, preferredNames);
-            if (pick2 == null) return;
+            var wrapperMember = PickByName(wrapperCandidates, preferredNames);
+            if (wrapperMember == null) return;
 
-            var wType = GetMemberType(pick2);
+            var wType = GetMemberType(wrapperMember);
             var wrapper = Activator.CreateInstance(wType);
             bool set = false;
 
@@ -1477,7 +1477,7 @@ namespace PriroTec.MA2VRCF
 
             // The wrapper is attached only when at least one member was filled, so no empty
             // wrapper is stored.
-            if (set) SetMemberValue(entry, pick2, wrapper);
+            if (set) SetMemberValue(entry, wrapperMember, wrapper);
         }
         /// <summary>
         /// Tries an enum member of the same type first, then any enum member named like type or
@@ -1705,7 +1705,7 @@ namespace PriroTec.MA2VRCF
             // DAG→Tree を正規化（同内容のサブメニューを1つに畳む）
             // The out list holds the unique menus of the normalized tree, which are the ones saved
             // below.
-            var normalizedRoot = CanonicalizeMenuTree(rootMenu, out var unused_but_needed);
+            var normalizedRoot = CanonicalizeMenuTree(rootMenu, out var uniqueMenus);
 
             // この時点でハッシュ計算（すべての VRCExpressionsMenu.Control に対する再帰）
             string hash = ComputeMenuHash(normalizedRoot);
@@ -1718,7 +1718,7 @@ namespace PriroTec.MA2VRCF
                 //   normalizedRoot から到達できた canonical 群以外が created に残っていれば削除。
                 foreach (var m in created)
                 {
-                    if (!unused_but_needed.Contains(m) && string.IsNullOrEmpty(AssetDatabase.GetAssetPath(m)))
+                    if (!uniqueMenus.Contains(m) && string.IsNullOrEmpty(AssetDatabase.GetAssetPath(m)))
                         UnityEngine.Object.DestroyImmediate(m, true);
                 }
                 return existing; // 同内容がプロジェクト or キャッシュにあり
@@ -1732,7 +1732,7 @@ namespace PriroTec.MA2VRCF
             int idx = 0;
             // Each new canonical menu gets a running index in its file name, so menus with the
             // same name do not collide; a path already taken by an earlier file gets a unique one.
-            foreach (var m in unused_but_needed)
+            foreach (var m in uniqueMenus)
             {
                 if (m && string.IsNullOrEmpty(AssetDatabase.GetAssetPath(m)))
                 {
@@ -1911,8 +1911,8 @@ namespace PriroTec.MA2VRCF
                     // Children come from the named other object when set, otherwise from the
                     // item's own transform.
                     var other = GetField<UnityEngine.Object>(item, "menuSource_otherObjectChildren") as GameObject;
-                    var tshare = other ? other.transform : item.transform;
-                    ctrl.subMenu = buildUnder(tshare); // ← Asset化しない
+                    var childrenRoot = other ? other.transform : item.transform;
+                    ctrl.subMenu = buildUnder(childrenRoot); // ← Asset化しない
                 }
             }
 
@@ -2575,9 +2575,9 @@ namespace PriroTec.MA2VRCF
             {
                 foreach (var nn in preferNames)
                 {
-                    var exact = cand.FirstOrDefault(t => string.Equals(t.Name, nn, StringComparison.Ordinal))
+                    var match = cand.FirstOrDefault(t => string.Equals(t.Name, nn, StringComparison.Ordinal))
                               ?? cand.FirstOrDefault(t => t.Name.IndexOf(nn, StringComparison.OrdinalIgnoreCase) >= 0);
-                    if (exact != null) return exact;
+                    if (match != null) return match;
                 }
             }
             return cand.First();
